@@ -134,7 +134,7 @@ namespace CyneRex.USBDevice {
                 SetupDiGetDeviceInterfaceDetail(hidDevInfo, devIFData, devicedetailDataBuffer, bufferSize, ref bufferSize, devData);
 
                 // The device path starts after the 4-byte cbSize field.
-                string deviceName = Marshal.PtrToStringAuto(new IntPtr(devicedetailDataBuffer.ToInt32() + Marshal.SizeOf(typeof(int))));
+                string deviceName = Marshal.PtrToStringAuto(new IntPtr(devicedetailDataBuffer.ToInt64() + Marshal.SizeOf(typeof(int))));
                 Marshal.FreeHGlobal(devicedetailDataBuffer);
             
                     // 接続機器を判定する

@@ -99,7 +99,7 @@ namespace CyneRex.USBDevice {
                 SetupDiGetDeviceInterfaceDetail(hidDevInfo, devIFData, devicedetailDataBuffer, bufferSize, ref bufferSize, devData);
 
                 // The path starts just past the 4-byte cbSize.
-                string deviceName = Marshal.PtrToStringAuto(new IntPtr(devicedetailDataBuffer.ToInt32() + Marshal.SizeOf(typeof(int))));
+                string deviceName = Marshal.PtrToStringAuto(new IntPtr(devicedetailDataBuffer.ToInt64() + Marshal.SizeOf(typeof(int))));
                 Marshal.FreeHGlobal(devicedetailDataBuffer);
             
                     // 接続機器を判定する
