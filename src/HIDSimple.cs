@@ -158,12 +158,14 @@ namespace CyneRex.USBDevice {
                     }
                     IntPtr PreparsedData;
                     if (!HidD_GetPreparsedData(hDev, out PreparsedData)) {
-                        // The search stops here with hDev still open, so Open returns true without
-                        // checking the usage.
+                        // The search stops here; the handle is released, so Open returns false.
+                        Native.CloseHandle(hDev);
+                        hDev = IntPtr.Zero;
                         break;            // 失敗　中断
                     }
                     HIDP_CAPS hidCaps;
                     HidP_GetCaps(PreparsedData, out hidCaps);
+                    HidD_FreePreparsedData(PreparsedData);
                     m_nInputReportLength = hidCaps.InputReportByteLength;
                     m_nOutputReportLength = hidCaps.OutputReportByteLength;
 

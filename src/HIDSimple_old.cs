@@ -123,11 +123,14 @@ namespace CyneRex.USBDevice {
             }
                     IntPtr PreparsedData;
                     if (!HidD_GetPreparsedData(hDev, out PreparsedData)) {
-                        // The handle stays open and Open reports success without a usage check.
+                        // The handle is released, so Open reports no device.
+                        Native.CloseHandle(hDev);
+                        hDev = IntPtr.Zero;
                         break;            // 失敗　中断
                     }
                     HIDP_CAPS hidCaps;
                     HidP_GetCaps(PreparsedData, out hidCaps);
+                    HidD_FreePreparsedData(PreparsedData);
                     m_nInputReportLength = hidCaps.InputReportByteLength;
                     m_nOutputReportLength = hidCaps.OutputReportByteLength;
 

@@ -316,6 +316,12 @@ unsigned char HidD_GetPreparsedData(void *h, const device **data)
     return 1;
 }
 
+/* Nothing was allocated for the preparsed data, so freeing it only checks it. */
+unsigned char HidD_FreePreparsedData(const device *data)
+{
+    return find_device(data) ? 1 : fail(ERROR_INVALID_PARAMETER);
+}
+
 int HidP_GetCaps(const device *data, HIDP_CAPS *caps)
 {
     const device *dev = find_device(data);
