@@ -249,11 +249,11 @@ namespace CyneRex.USBDevice {
         private string GetErrorMessage() {
             // Must run right after the failing call, before another call changes the last error.
             int err = Marshal.GetLastWin32Error();
-            StringBuilder FactoryMessage = new StringBuilder(255);
+            StringBuilder message = new StringBuilder(255);
 
-            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, unchecked((uint)err), 0, FactoryMessage, FactoryMessage.Capacity, IntPtr.Zero);
+            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, unchecked((uint)err), 0, message, message.Capacity, IntPtr.Zero);
 
-            return FactoryMessage.ToString();
+            return message.ToString();
         }
     }
 }

@@ -208,11 +208,11 @@ namespace CyneRex.USBDevice {
         private string GetErrorMessage() {
             // Read at once, before other calls overwrite the last error.
             int err = Marshal.GetLastWin32Error();
-            StringBuilder FactoryMessage = new StringBuilder(255);
+            StringBuilder message = new StringBuilder(255);
 
-            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, unchecked((uint)err), 0, FactoryMessage, FactoryMessage.Capacity, IntPtr.Zero);
+            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, unchecked((uint)err), 0, message, message.Capacity, IntPtr.Zero);
 
-            return FactoryMessage.ToString();
+            return message.ToString();
 
         }
     }
