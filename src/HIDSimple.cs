@@ -143,11 +143,11 @@ namespace CyneRex.USBDevice {
                     // 接続対象機器を確保する
                             hDev = CreateFile(
                                 deviceName,
-                                unchecked((uint)(GENERIC_WRITE | GENERIC_READ)),
-                                unchecked((uint)(FILE_SHARE_WRITE | FILE_SHARE_READ)),
+                                GENERIC_WRITE | GENERIC_READ,
+                                FILE_SHARE_WRITE | FILE_SHARE_READ,
                                 IntPtr.Zero,
-                                unchecked((uint)(FILE_OPEN_OPTIONS.OPEN_EXISTING)),
-                                unchecked((uint)(0)),
+                                (uint)FILE_OPEN_OPTIONS.OPEN_EXISTING,
+                                0,
                                 IntPtr.Zero
                             );
 
@@ -171,11 +171,10 @@ namespace CyneRex.USBDevice {
 
                     byte[] inBuffer = new byte[m_nInputReportLength];
 
-                    Int32 t = hidCaps.Usage;
                     // Both codes are compared as 16-bit values, so any higher bits of uUsgP and
                     // uUsg are ignored.
-                    if ((UInt16)hidCaps.UsagePage == (UInt16)uUsgP &&
-                        t == (UInt16)uUsg) {
+                    if (hidCaps.UsagePage == (UInt16)uUsgP &&
+                        hidCaps.Usage == (UInt16)uUsg) {
                         break;          // 成功は検索終了	
                     }
                     // 失敗
@@ -251,7 +250,7 @@ namespace CyneRex.USBDevice {
             int err = Marshal.GetLastWin32Error();
             StringBuilder message = new StringBuilder(255);
 
-            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, unchecked((uint)err), 0, message, message.Capacity, IntPtr.Zero);
+            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, (uint)err, 0, message, message.Capacity, IntPtr.Zero);
 
             return message.ToString();
         }

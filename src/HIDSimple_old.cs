@@ -108,11 +108,11 @@ namespace CyneRex.USBDevice {
                     // 接続対象機器を確保する
                             hDev = CreateFile(
                                 deviceName,
-                                unchecked((uint)(GENERIC_WRITE | GENERIC_READ)),
-                                unchecked((uint)(0)),
+                                GENERIC_WRITE | GENERIC_READ,
+                                0,
                                 IntPtr.Zero,
-                                unchecked((uint)(FILE_OPEN_OPTIONS.OPEN_EXISTING)),
-                                unchecked((uint)(0)),
+                                (uint)FILE_OPEN_OPTIONS.OPEN_EXISTING,
+                                0,
                                 IntPtr.Zero
                             );
 
@@ -136,10 +136,9 @@ namespace CyneRex.USBDevice {
 
                     byte[] inBuffer = new byte[m_nInputReportLength];
 
-                    Int32 t = hidCaps.Usage;
                     // Only the low 16 bits of the requested codes take part.
-                    if ((UInt16)hidCaps.UsagePage == (UInt16)uUsgP &&
-                        t == (UInt16)uUsg) {
+                    if (hidCaps.UsagePage == (UInt16)uUsgP &&
+                        hidCaps.Usage == (UInt16)uUsg) {
                         break;          // 成功は検索終了	
                     }
                     // 失敗
@@ -210,7 +209,7 @@ namespace CyneRex.USBDevice {
             int err = Marshal.GetLastWin32Error();
             StringBuilder message = new StringBuilder(255);
 
-            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, unchecked((uint)err), 0, message, message.Capacity, IntPtr.Zero);
+            Native.FormatMessage(FormatMessageFlags.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, (uint)err, 0, message, message.Capacity, IntPtr.Zero);
 
             return message.ToString();
 
